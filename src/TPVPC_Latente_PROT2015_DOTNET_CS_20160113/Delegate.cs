@@ -1,0 +1,2 @@
+//Función para capturar los eventos de Progreso de la DLL LIB-TPVPC-XXXX
+public delegate void CapturaEventoDelegado(int idEvento);
