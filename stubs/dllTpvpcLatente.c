@@ -82,7 +82,7 @@ static int fnResponde(const char *cPedido, const char *cImporte, const char *cFa
         return ERR_SIN_SESION;
     if (cPedido == NULL)
         snprintf(aDatos[0] = cNuevo, sizeof cNuevo, "%d", g_iUltPedido + 1);
-    for (i = 0; i < g_iNumOper && !fnCoincide(aDatos[0], g_aOper[i][0]); i++);
+    for (i = 0; i < g_iNumOper && strcmp(aDatos[0], g_aOper[i][0]) != 0; i++);
     if (cPedido != NULL && i == g_iNumOper)
         return ERR_PEDIDO;
     if (cTarjeta != NULL)   /* Sólo se muestran los cuatro últimos dígitos */
@@ -206,6 +206,8 @@ int fnDllOperPinPadExt(const char *cImporte, const char *cFactura, const char *c
 
     if (!g_iSesion)
         return ERR_SIN_SESION;
+    if (g_iEstadoExt == EXT_EN_CURSO)
+        return ERR_EN_CURSO;
     g_cDatosExt[0] = fnCopia(cImporte);
     g_cDatosExt[1] = fnCopia(cFactura);
     g_cDatosExt[2] = fnCopia(cTipoOper);
