@@ -82,7 +82,7 @@ static int fnResponde(const char *cPedido, const char *cImporte, const char *cFa
         return ERR_SIN_SESION;
     if (cPedido == NULL)
         snprintf(aDatos[0] = cNuevo, sizeof cNuevo, "%d", g_iUltPedido + 1);
-    for (i = 0; i < g_iNumOper && strcmp(aDatos[0], g_aOper[i][0]) != 0; i++);
+    for (i = 0; cPedido != NULL && i < g_iNumOper && strcmp(cPedido, g_aOper[i][0]) != 0; i++);
     if (cPedido != NULL && i == g_iNumOper)
         return ERR_PEDIDO;
     if (cTarjeta != NULL)   /* Sólo se muestran los cuatro últimos dígitos */
@@ -96,11 +96,11 @@ static int fnResponde(const char *cPedido, const char *cImporte, const char *cFa
         return ERR_TAM_RESP;
     if (cPedido == NULL && g_iNumOper < MAX_OPER)
     {
-        g_iUltPedido++;
         for (i = 0; i < 6; i++)
             g_aOper[g_iNumOper][i] = fnCopia(aDatos[i]);
         g_iNumOper++;
     }
+    g_iUltPedido += cPedido == NULL;
     return OK;
 }
 
