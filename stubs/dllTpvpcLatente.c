@@ -8,12 +8,12 @@
 #include <unistd.h>
 
 #define OK 0
-#define ERR_SIN_SESION 1    /* Sin sesión */
-#define ERR_DATOS 2         /* Sin comercio ni usuario */
-#define ERR_TAM_RESP 3      /* La respuesta no cabe */
-#define ERR_PEDIDO 4        /* Pedido desconocido */
-#define ERR_CANCELADA 5     /* Operación asíncrona cancelada */
-#define ERR_EN_CURSO 6      /* Asíncrona en otro estado */
+#define ERR_SIN_SESION 1
+#define ERR_DATOS 2
+#define ERR_TAM_RESP 3
+#define ERR_PEDIDO 4
+#define ERR_CANCELADA 5
+#define ERR_EN_CURSO 6
 #define MAX_OPER 256
 #define RAIZ "TPVPC_LATENTE"
 

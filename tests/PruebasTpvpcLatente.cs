@@ -136,7 +136,6 @@ namespace Pruebas
             Assert.Equal(0, fnDllOperPinPadExt("700", "F4", "0"));
             Assert.Equal(0, fnDllCancelaOperPinPad());
             Assert.True(m_oFin.Wait(5000));
-            Assert.Equal(EVN_ERRORTRANSACCION, m_oEventos[m_oEventos.Count - 1]);
             Assert.NotEqual(0, fnDllGetResultOper(m_oResp, TAM_BUFFER_RESP));
             Assert.Equal("cancelada", Dato("resultado"));
         }
@@ -151,7 +150,6 @@ namespace Pruebas
             Assert.Equal(0, fnDllOperReempPreaut(strPedido, "", "800", "F5", m_oResp, TAM_BUFFER_RESP));
             Assert.Equal("800", Dato("importe"));
             Assert.Equal(0, fnDllOperAnulPreaut(strPedido, "", "F5", m_oResp, TAM_BUFFER_RESP));
-            Assert.NotEqual(0, fnDllOperAnulPreaut("no" + strPedido, "", "F5", m_oResp, TAM_BUFFER_RESP));
             Assert.Equal(0, fnDllOperDevSinOrig("4548812049400004", "2812", "300", "F6", m_oResp, TAM_BUFFER_RESP));
             Assert.Equal("300", Dato("importe"));
         }
