@@ -69,12 +69,12 @@ namespace Pruebas
                          + "<clave>clave</clave></datosComercio><modo>0</modo><timeout>30</timeout><confDispositivo>"
                          + "<puerto>COM1</puerto><version>2</version><timeoutIni>5</timeoutIni></confDispositivo>"
                          + "</datosConf></TPVPC_LATENTE>", m_oTpvpc.montaXmlPetConfig());
-            //El usuario va antes que el comercio, y sin puerto no hay datos del dispositivo
+            //El usuario va antes que el comercio, sin puerto no hay datos del dispositivo y los valores se escapan
             m_oTpvpc.Usuario = "usuario";
-            m_oTpvpc.ClaveUsuario = "secreto";
+            m_oTpvpc.ClaveUsuario = "se<cre>to&";
             m_oTpvpc.TimeOut = "";
             m_oTpvpc.ConfPuertoDisp = "";
-            Assert.Equal("<TPVPC_LATENTE><datosConf><accesoUsuario><usuario>usuario</usuario><clave>secreto</clave>"
+            Assert.Equal("<TPVPC_LATENTE><datosConf><accesoUsuario><usuario>usuario</usuario><clave>se&lt;cre&gt;to&amp;</clave>"
                          + "</accesoUsuario><modo>0</modo></datosConf></TPVPC_LATENTE>", m_oTpvpc.montaXmlPetConfig());
         }
 

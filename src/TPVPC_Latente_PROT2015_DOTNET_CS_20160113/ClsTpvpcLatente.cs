@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
+using System.Security;
 
 namespace ClienteTpvpcLatente
 {
@@ -146,10 +147,10 @@ namespace ClienteTpvpcLatente
             {
                 strDatos += "<accesoUsuario>";
                 strDatos += "<usuario>";
-                strDatos += this.m_strUsuario;
+                strDatos += SecurityElement.Escape(this.m_strUsuario);
                 strDatos += "</usuario>";
                 strDatos += "<clave>";
-                strDatos += this.m_strClaveUsr;
+                strDatos += SecurityElement.Escape(this.m_strClaveUsr);
                 strDatos += "</clave>";
                 strDatos += "</accesoUsuario>";
             }
@@ -157,13 +158,13 @@ namespace ClienteTpvpcLatente
             {
                 strDatos += "<datosComercio>";
                 strDatos += "<comercio>";
-                strDatos += this.m_strComercio;
+                strDatos += SecurityElement.Escape(this.m_strComercio);
                 strDatos += "</comercio>";
                 strDatos += "<terminal>";
-                strDatos += this.m_strTerminal;
+                strDatos += SecurityElement.Escape(this.m_strTerminal);
                 strDatos += "</terminal>";
                 strDatos += "<clave>";
-                strDatos += this.m_strClaveFirma;
+                strDatos += SecurityElement.Escape(this.m_strClaveFirma);
                 strDatos += "</clave>";
                 strDatos += "</datosComercio>";
             }
@@ -173,13 +174,13 @@ namespace ClienteTpvpcLatente
             }
 
             strDatos += "<modo>";
-            strDatos += this.m_strModo;
+            strDatos += SecurityElement.Escape(this.m_strModo);
             strDatos += "</modo>";
 
             if(m_strTimeOut.Length > 0)
             {                 
                 strDatos += "<timeout>";
-                strDatos += this.m_strTimeOut;
+                strDatos += SecurityElement.Escape(this.m_strTimeOut);
                 strDatos += "</timeout>";
             }
 
@@ -187,16 +188,16 @@ namespace ClienteTpvpcLatente
             {
                 strDatos += "<confDispositivo>";
                 strDatos += "<puerto>";
-                strDatos += this.m_strConfPuerto;
+                strDatos += SecurityElement.Escape(this.m_strConfPuerto);
                 strDatos += "</puerto>";
                 strDatos += "<version>";
-                strDatos += this.m_strVersion;
+                strDatos += SecurityElement.Escape(this.m_strVersion);
                 strDatos += "</version>";                                
 
                 if (m_strTimeOutIni.Length > 0)
                 {
                     strDatos += "<timeoutIni>";
-                    strDatos += this.m_strTimeOutIni;
+                    strDatos += SecurityElement.Escape(this.m_strTimeOutIni);
                     strDatos += "</timeoutIni>";
                 }
                 strDatos += "</confDispositivo>";
